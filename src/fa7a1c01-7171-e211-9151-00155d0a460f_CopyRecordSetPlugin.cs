@@ -491,6 +491,20 @@ namespace CopyRecordSetSettings
             return null;
         }
 
+        private int getUserCount(IOrganizationService _orgService)
+        {
+            QueryExpression uQuery = new QueryExpression
+            {
+                EntityName = CommonAttributes.SYSTEMUSER,
+                ColumnSet = new ColumnSet(CommonAttributes.SYSTEMUSER + CommonAttributes.ID)
+            };
+
+            EntityCollection entC = _orgService.RetrieveMultiple(uQuery);
+            if (entC != null) { return entC.Entities.Count; }
+
+            return 0;
+        }
+
         private bool checkLicense(IOrganizationService _orgService, string _orgName)
         {
             try

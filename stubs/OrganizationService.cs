@@ -24,7 +24,7 @@ namespace CrmStandIn
 
         public void AddRelationship(string name, string referencedEntity, string referencingEntity, string referencingAttribute)
         {
-            relationships[name] = new OneToManyRelationshipMetadata { SchemaName = name, ReferencedEntity = referencedEntity, ReferencingEntity = referencingEntity, ReferencingAttribute = referencingAttribute };
+            relationships[name] = new OneToManyRelationshipMetadata { ReferencedEntity = referencedEntity, ReferencingEntity = referencingEntity, ReferencingAttribute = referencingAttribute };
         }
 
         public Guid Create(Entity entity)

@@ -1,13 +1,12 @@
 using System;
 using System.Linq;
 using System.Reflection;
-using CopyRecordSetSettings;
 using CrmStandIn;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
 using Xunit;
 
-namespace CopyRecordSet.Tests
+namespace CopyRecordSetSettings.Tests
 {
     public class CopyRecordSetTests
     {
@@ -34,13 +33,13 @@ namespace CopyRecordSet.Tests
         void Run(int depth)
         {
             PluginExecutionContext context = new PluginExecutionContext { Depth = depth, OrganizationName = "Org", PrimaryEntityName = settings.LogicalName, PrimaryEntityId = settings.Id };
-            new CopyRecordSetSettings.CopyRecordSet().Execute(new ServiceProvider(context, service));
+            new CopyRecordSet().Execute(new ServiceProvider(context, service));
         }
 
-        CopyRecordSetSettings.CopyRecordSet PluginBehindLicence()
+        CopyRecordSet PluginBehindLicence()
         {
-            CopyRecordSetSettings.CopyRecordSet plugin = new CopyRecordSetSettings.CopyRecordSet();
-            typeof(CopyRecordSetSettings.CopyRecordSet).GetField("TargetEntity", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(plugin, service.Retrieve(settings.LogicalName, settings.Id, new ColumnSet(true)));
+            CopyRecordSet plugin = new CopyRecordSet();
+            typeof(CopyRecordSet).GetField("TargetEntity", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(plugin, service.Retrieve(settings.LogicalName, settings.Id, new ColumnSet(true)));
             return plugin;
         }
 
@@ -105,10 +104,10 @@ namespace CopyRecordSet.Tests
             Entity original = service.Retrieve("account", accountId, new ColumnSet(true));
             Assert.Equal("Contoso", original["name"]);
             Assert.True(original.Contains("ownerid") && original.Contains("telephone1"));
-            Entity note = Assert.Single(CopyRecordSetSettings.CopyRecordSet.getNotes(service, copyId));
+            Entity note = Assert.Single(CopyRecordSet.getNotes(service, copyId));
             Assert.Equal(copySubject, note["subject"]);
             Assert.Equal("ring back", note["notetext"]);
-            Assert.Equal("Call notes", Assert.Single(CopyRecordSetSettings.CopyRecordSet.getNotes(service, accountId))["subject"]);
+            Assert.Equal("Call notes", Assert.Single(CopyRecordSet.getNotes(service, accountId))["subject"]);
         }
 
         [Fact]
@@ -119,7 +118,7 @@ namespace CopyRecordSet.Tests
             parties.Entities.Add(new Entity("activityparty") { ["partyid"] = new EntityReference("account", accountId) });
             parties.Entities.Add(new Entity("activityparty") { ["partyid"] = other });
             Guid emailId = service.Create(new Entity("email") { ["subject"] = "Offer", ["regardingobjectid"] = new EntityReference("account", accountId), ["to"] = parties });
-            CopyRecordSetSettings.CopyRecordSet plugin = PluginBehindLicence();
+            CopyRecordSet plugin = PluginBehindLicence();
             Guid newAccountId = plugin.CreateRecord(service.Retrieve("account", accountId, new ColumnSet(true)), "account", Guid.Empty, "", Guid.Empty, service, tracing);
 
             Guid copyId = plugin.CreateRecord(service.Retrieve("email", emailId, new ColumnSet(true)), "account", newAccountId, "regardingobjectid", accountId, service, tracing);
@@ -139,8 +138,8 @@ namespace CopyRecordSet.Tests
             foreach (Tuple<Guid, Guid> link in new[] { Tuple.Create(accountId, contactIds[0]), Tuple.Create(accountId, contactIds[1]), Tuple.Create(otherAccountId, contactIds[2]) })
                 service.Create(new Entity("accountcontact") { ["accountid"] = link.Item1, ["contactid"] = link.Item2 });
 
-            Guid[] contacts = CopyRecordSetSettings.CopyRecordSet.GetNNRelatedRecords("account", "accountid", "contact", "contactid", "account", Guid.Empty, "accountcontact", service, accountId).Select(e => e.Id).ToArray();
-            Guid[] accounts = CopyRecordSetSettings.CopyRecordSet.GetNNRelatedRecords("account", "accountid", "contact", "contactid", "contact", Guid.Empty, "accountcontact", service, contactIds[2]).Select(e => e.Id).ToArray();
+            Guid[] contacts = CopyRecordSet.GetNNRelatedRecords("account", "accountid", "contact", "contactid", "account", Guid.Empty, "accountcontact", service, accountId).Select(e => e.Id).ToArray();
+            Guid[] accounts = CopyRecordSet.GetNNRelatedRecords("account", "accountid", "contact", "contactid", "contact", Guid.Empty, "accountcontact", service, contactIds[2]).Select(e => e.Id).ToArray();
 
             Assert.Equal(contactIds.Take(2), contacts);
             Assert.Equal(new[] { otherAccountId }, accounts);

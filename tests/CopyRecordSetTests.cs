@@ -43,11 +43,6 @@ namespace CopyRecordSetSettings.Tests
             return plugin;
         }
 
-        Entity[] All(string entityName)
-        {
-            return service.RetrieveMultiple(new QueryExpression(entityName)).Entities.ToArray();
-        }
-
         [Theory]
         [InlineData(null, 0, "License Key required for Copy Record Set, Contact LANTEBEX")]
         [InlineData("0123456789ABCDEF0", 100, "Trial Period Has Expired For This Solution.")]

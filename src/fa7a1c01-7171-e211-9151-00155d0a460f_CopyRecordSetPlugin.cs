@@ -12,9 +12,9 @@ namespace CopyRecordSetSettings
 {
     public partial class CopyRecordSet : IPlugin
     {
-        Guid ParentOldRecordId = Guid.Empty;
-        Entity SaveData = null;
-        Entity TargetEntity = null;
+        [ThreadStatic] static Guid ParentOldRecordId;
+        [ThreadStatic] static Entity SaveData;
+        [ThreadStatic] static Entity TargetEntity;
 
         public void Execute(System.IServiceProvider ServiceProvider)
         {
@@ -260,7 +260,9 @@ namespace CopyRecordSetSettings
                         foreach (Entity oldE in oldCol.Entities)
                         {
                             Entity newE = new Entity("activityparty");
-                            if (ParentOldRecordId == ((EntityReference)oldE["partyid"]).Id)
+                            if (!oldE.Contains("partyid"))
+                                newE["addressused"] = oldE["addressused"];
+                            else if (ParentOldRecordId == ((EntityReference)oldE["partyid"]).Id)
                             {
                                 EntityReference entRef = (EntityReference)oldE["partyid"];
                                 entRef.Id = ParentCreatedRecordId;

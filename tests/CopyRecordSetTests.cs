@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Reflection;
+using System.Threading.Tasks;
 using CrmStandIn;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
@@ -36,10 +37,10 @@ namespace CopyRecordSetSettings.Tests
             new CopyRecordSet().Execute(new ServiceProvider(context, service));
         }
 
-        CopyRecordSet PluginBehindLicence()
+        CopyRecordSet PluginBehindLicence(CopyRecordSet plugin = null, Entity target = null)
         {
-            CopyRecordSet plugin = new CopyRecordSet();
-            typeof(CopyRecordSet).GetField("TargetEntity", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(plugin, service.Retrieve(settings.LogicalName, settings.Id, new ColumnSet(true)));
+            plugin = plugin ?? new CopyRecordSet();
+            typeof(CopyRecordSet).GetField("TargetEntity", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).SetValue(plugin, target ?? service.Retrieve(settings.LogicalName, settings.Id, new ColumnSet(true)));
             return plugin;
         }
 
@@ -88,7 +89,11 @@ namespace CopyRecordSetSettings.Tests
             service.Update(settings);
             Entity source = service.Retrieve("account", accountId, new ColumnSet(true));
 
-            Guid copyId = PluginBehindLicence().CreateRecord(source, "account", Guid.Empty, "", Guid.Empty, service, tracing);
+            CopyRecordSet plugin = PluginBehindLicence();
+            // CRM runs another save on the same cached instance meanwhile, on its own thread
+            Task.Run(() => PluginBehindLicence(plugin, new Entity(settings.LogicalName) { ["mtccp_copystring"] = "Other" })).Wait();
+
+            Guid copyId = plugin.CreateRecord(source, "account", Guid.Empty, "", Guid.Empty, service, tracing);
 
             Entity copy = service.Retrieve("account", copyId, new ColumnSet(true));
             Assert.NotEqual(accountId, copyId);
@@ -112,6 +117,7 @@ namespace CopyRecordSetSettings.Tests
             EntityCollection parties = new EntityCollection();
             parties.Entities.Add(new Entity("activityparty") { ["partyid"] = new EntityReference("account", accountId) });
             parties.Entities.Add(new Entity("activityparty") { ["partyid"] = other });
+            parties.Entities.Add(new Entity("activityparty") { ["addressused"] = "buyer@example.com" });
             Guid emailId = service.Create(new Entity("email") { ["subject"] = "Offer", ["regardingobjectid"] = new EntityReference("account", accountId), ["to"] = parties });
             CopyRecordSet plugin = PluginBehindLicence();
             Guid newAccountId = plugin.CreateRecord(service.Retrieve("account", accountId, new ColumnSet(true)), "account", Guid.Empty, "", Guid.Empty, service, tracing);
@@ -120,8 +126,9 @@ namespace CopyRecordSetSettings.Tests
 
             Entity copy = service.Retrieve("email", copyId, new ColumnSet(true));
             Assert.Equal(newAccountId, copy.GetAttributeValue<EntityReference>("regardingobjectid").Id);
-            Guid[] partyIds = copy.GetAttributeValue<EntityCollection>("to").Entities.Select(p => p.GetAttributeValue<EntityReference>("partyid").Id).ToArray();
-            Assert.Equal(new[] { newAccountId, other.Id }, partyIds);
+            EntityCollection to = copy.GetAttributeValue<EntityCollection>("to");
+            Assert.Equal(new[] { newAccountId, other.Id }, to.Entities.Take(2).Select(p => p.GetAttributeValue<EntityReference>("partyid").Id));
+            Assert.Equal("buyer@example.com", to.Entities[2]["addressused"]);
             Assert.Equal(accountId, service.Retrieve("email", emailId, new ColumnSet(true)).GetAttributeValue<EntityReference>("regardingobjectid").Id);
         }
 

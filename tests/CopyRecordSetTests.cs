@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using System.Reflection;
-using System.Threading.Tasks;
+using System.Threading;
 using CrmStandIn;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
@@ -91,7 +91,9 @@ namespace CopyRecordSetSettings.Tests
 
             CopyRecordSet plugin = PluginBehindLicence();
             // CRM runs another save on the same cached instance meanwhile, on its own thread
-            Task.Run(() => PluginBehindLicence(plugin, new Entity(settings.LogicalName) { ["mtccp_copystring"] = "Other" })).Wait();
+            Thread otherRun = new Thread(() => PluginBehindLicence(plugin, new Entity(settings.LogicalName) { ["mtccp_copystring"] = "Other" }));
+            otherRun.Start();
+            otherRun.Join();
 
             Guid copyId = plugin.CreateRecord(source, "account", Guid.Empty, "", Guid.Empty, service, tracing);
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Diagnostics;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
 using Microsoft.Xrm.Sdk.Messages;
@@ -40,7 +39,6 @@ namespace CopyRecordSetSettings
                     {
                         TracingService.Trace("Copy Records::" + TargetEntity["mtccp_copyrecords"]);
                         Guid CopyRecordId = Guid.Empty;
-                        Guid CopiedId = Guid.Empty;
                         EntityLogicalName = TargetEntity.Attributes.Contains("mtccp_entitylogicalname") ? TargetEntity.GetAttributeValue<string>("mtccp_entitylogicalname") : string.Empty;
                         TracingService.Trace("EntityLogicalName::" + TargetEntity["mtccp_entitylogicalname"]);
 
@@ -69,8 +67,7 @@ namespace CopyRecordSetSettings
 
                                     TracingService.Trace("NtoNRel::23");
                                     CopyRecordId = CreateRecord(ent, EntityLogicalName, Guid.Empty, RelatedEntityAttributeName, Guid.Empty, service, TracingService);
-                                    CopiedId = CopyRecordId;
-                                    TracingService.Trace("CopyRecordId::" + CopiedId);
+                                    TracingService.Trace("CopyRecordId::" + CopyRecordId);
                                     if (OneToNArr != null && OneToNArr.Count() > 0)
                                     {
                                         TracingService.Trace("1ToN Count::" + OneToNArr.Count());
@@ -80,8 +77,7 @@ namespace CopyRecordSetSettings
                                             {
                                                 RetrieveRelationshipRequest req = new RetrieveRelationshipRequest();
                                                 req.Name = OneToNArr[j].TrimStart('\n');
-                                                RetrieveRelationshipRequest reqRelationship = req;
-                                                RetrieveRelationshipResponse respRelationship = (RetrieveRelationshipResponse)service.Execute(reqRelationship);
+                                                RetrieveRelationshipResponse respRelationship = (RetrieveRelationshipResponse)service.Execute(req);
                                                 OneToManyRelationshipMetadata OneToManyRelationshipMetadata = (OneToManyRelationshipMetadata)respRelationship.RelationshipMetadata;
                                                 String RelatedEntityName = OneToManyRelationshipMetadata.ReferencingEntity;
                                                 TracingService.Trace("RelatedEntityName::" + RelatedEntityName);
@@ -123,7 +119,7 @@ namespace CopyRecordSetSettings
                         {
                             if (RecordIdArr[0] != "")
                             {
-                                TargetEntity["mtccp_copiedid"] = CopiedId.ToString();
+                                TargetEntity["mtccp_copiedid"] = CopyRecordId.ToString();
                             }
                         }
                     }
@@ -150,16 +146,12 @@ namespace CopyRecordSetSettings
             int statuscode = -1;
             int statecode = -1;
 
-            Guid RelatedEntityId = Guid.Empty;
-            Guid CopiedNoteRecordId = Guid.Empty;
-
             try
             {
                 RetrieveEntityRequest entityRetrieveReq = new RetrieveEntityRequest();
                 entityRetrieveReq.EntityFilters = EntityFilters.Entity;
                 entityRetrieveReq.LogicalName = ent.LogicalName;
-                RetrieveEntityRequest entityRetrieveRequest = entityRetrieveReq;
-                RetrieveEntityResponse entityRetrieveRes = (RetrieveEntityResponse)service.Execute(entityRetrieveRequest);
+                RetrieveEntityResponse entityRetrieveRes = (RetrieveEntityResponse)service.Execute(entityRetrieveReq);
                 string entityPrimaryAttributeName = entityRetrieveRes.EntityMetadata.PrimaryNameAttribute.ToString();
                 TracingService.Trace("EntityPrimaryAttributeName::" + entityPrimaryAttributeName);
                 if (ent.Attributes.Contains(entityPrimaryAttributeName))
@@ -239,10 +231,8 @@ namespace CopyRecordSetSettings
                 }
 
                 KeyValuePair<string, object>[] kvpArr = ent.Attributes.ToArray();
-                foreach (KeyValuePair<string, object> kvp in kvpArr)
+                foreach (KeyValuePair<string, object> attributes in kvpArr)
                 {
-                    KeyValuePair<string, object> attributes = (KeyValuePair<string, object>)kvp;
-
                     if (attributes.Key.ToLower() == "createdby" || attributes.Key.ToLower() == "createdon" || attributes.Key.ToLower() == "overriddencreatedon"
                         || attributes.Key.ToLower() == "statecode" || attributes.Key.ToLower() == "statuscode" || attributes.Key.ToLower() == "modifiedby"
                         || attributes.Key.ToLower() == "owningbusinessunit" || attributes.Key.ToLower() == ent.LogicalName + "id" || attributes.Key.ToLower() == "activityid"
@@ -253,7 +243,7 @@ namespace CopyRecordSetSettings
                         ent.Attributes.Remove(attributes.Key.ToLower());
 
                     //Rebuilds any attached activity parties, pointing them at the new parent record where they referenced the old one.
-                    if (attributes.Value.GetType().Name.ToString().ToLower() == "entitycollection")
+                    if (attributes.Value.GetType().Name.ToLower() == "entitycollection")
                     {
                         EntityCollection newCol = new EntityCollection();
                         EntityCollection oldCol = (EntityCollection)ent.Attributes[attributes.Key.ToLower()];
@@ -269,7 +259,7 @@ namespace CopyRecordSetSettings
                                 newE["partyid"] = entRef;
                             }
                             else
-                                newE["partyid"] = (EntityReference)oldE["partyid"];
+                                newE["partyid"] = oldE["partyid"];
 
                             newCol.Entities.Add(newE);
                         }
@@ -277,7 +267,7 @@ namespace CopyRecordSetSettings
                         ent.Attributes[attributes.Key.ToLower()] = newCol;
                     }
 
-                    if (attributes.Value.GetType().Name.ToString().ToLower() == "entityreference" && ParentCreatedRecordId != Guid.Empty && (attributes.Key.ToLower() != RelatedEntityAttributeName))
+                    if (attributes.Value.GetType().Name.ToLower() == "entityreference" && ParentCreatedRecordId != Guid.Empty && (attributes.Key.ToLower() != RelatedEntityAttributeName))
                     {
                         if (ParentOldRecordId == ((EntityReference)attributes.Value).Id)
                         {
@@ -285,7 +275,7 @@ namespace CopyRecordSetSettings
                             ent.Attributes[attributes.Key.ToLower()] = new EntityReference(ParentRecLogicalname, ParentCreatedRecordId);
                         }
                     }
-                    else if (attributes.Value.GetType().Name.ToString().ToLower() == "entityreference" && ParentCreatedRecordId != Guid.Empty && attributes.Key.ToLower() == RelatedEntityAttributeName)
+                    else if (attributes.Value.GetType().Name.ToLower() == "entityreference" && ParentCreatedRecordId != Guid.Empty && attributes.Key.ToLower() == RelatedEntityAttributeName)
                     {
                         if (ent.Attributes.Contains(RelatedEntityAttributeName))
                         {
@@ -325,10 +315,8 @@ namespace CopyRecordSetSettings
                             }
 
                             KeyValuePair<string, object>[] kvpArrNotes = note.Attributes.ToArray();
-                            foreach (KeyValuePair<string, object> kvpNotes in kvpArrNotes)
+                            foreach (KeyValuePair<string, object> attributes1 in kvpArrNotes)
                             {
-                                KeyValuePair<string, object> attributes1 = (KeyValuePair<string, object>)kvpNotes;
-
                                 if (attributes1.Key.ToLower() == "createdby" || attributes1.Key.ToLower() == "createdon" || attributes1.Key.ToLower() == "overriddencreatedon"
                                     || attributes1.Key.ToLower() == "statecode" || attributes1.Key.ToLower() == "statuscode" || attributes1.Key.ToLower() == "modifiedby"
                                     || attributes1.Key.ToLower() == "owningbusinessunit" || attributes1.Key.ToLower() == "ownerid" || attributes1.Key.ToLower() == ent.LogicalName + "id" || attributes1.Key.ToLower() == "activityid"
@@ -411,8 +399,7 @@ namespace CopyRecordSetSettings
             else
                 query.EntityName = PrimaryEntity;
 
-            ColumnSet cols = new ColumnSet(true);
-            query.ColumnSet = cols;
+            query.ColumnSet = new ColumnSet(true);
 
             LinkEntity condition1 = new LinkEntity();
             if (PrimaryEntity == EntityLogicalName)
@@ -455,8 +442,7 @@ namespace CopyRecordSetSettings
 
             query.LinkEntities.Add(condition1);
 
-            EntityCollection coll = null;
-            coll = service.RetrieveMultiple(query);
+            EntityCollection coll = service.RetrieveMultiple(query);
 
             if (coll.Entities.Count > 0)
             {
@@ -465,7 +451,7 @@ namespace CopyRecordSetSettings
                     lstRelatedRecords.Add(entitys);
                 }
             }
-            return (lstRelatedRecords);
+            return lstRelatedRecords;
         }
 
         private Entity getLicensingRecord(IOrganizationService _orgService)

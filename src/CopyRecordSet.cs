@@ -401,46 +401,46 @@ namespace CopyRecordSetSettings
 
             query.ColumnSet = new ColumnSet(true);
 
-            LinkEntity condition1 = new LinkEntity();
+            LinkEntity intersectLink = new LinkEntity();
             if (PrimaryEntity == EntityLogicalName)
             {
-                condition1.LinkFromEntityName = RelatedEntity;
-                condition1.LinkFromAttributeName = RelatedEntity + "id";
-                condition1.LinkToAttributeName = RelatedEntityIntersect;
+                intersectLink.LinkFromEntityName = RelatedEntity;
+                intersectLink.LinkFromAttributeName = RelatedEntity + "id";
+                intersectLink.LinkToAttributeName = RelatedEntityIntersect;
             }
             else
             {
-                condition1.LinkFromEntityName = PrimaryEntity;
-                condition1.LinkFromAttributeName = PrimaryEntity + "id";
-                condition1.LinkToAttributeName = PrimaryEntityIntersect;
+                intersectLink.LinkFromEntityName = PrimaryEntity;
+                intersectLink.LinkFromAttributeName = PrimaryEntity + "id";
+                intersectLink.LinkToAttributeName = PrimaryEntityIntersect;
             }
-            condition1.LinkToEntityName = relationShipName;
+            intersectLink.LinkToEntityName = relationShipName;
 
-            LinkEntity condition2 = new LinkEntity();
-            condition2.LinkFromEntityName = relationShipName;
+            LinkEntity recordLink = new LinkEntity();
+            recordLink.LinkFromEntityName = relationShipName;
             if (PrimaryEntity == EntityLogicalName)
             {
-                condition2.LinkFromAttributeName = PrimaryEntityIntersect;
-                condition2.LinkToEntityName = PrimaryEntity;
-                condition2.LinkToAttributeName = PrimaryEntity + "id";
+                recordLink.LinkFromAttributeName = PrimaryEntityIntersect;
+                recordLink.LinkToEntityName = PrimaryEntity;
+                recordLink.LinkToAttributeName = PrimaryEntity + "id";
 
                 ConditionExpression condi = new ConditionExpression(PrimaryEntity + "id", ConditionOperator.Equal, RecordId);
-                condition2.LinkCriteria = new FilterExpression();
-                condition2.LinkCriteria.Conditions.Add(condi);
+                recordLink.LinkCriteria = new FilterExpression();
+                recordLink.LinkCriteria.Conditions.Add(condi);
             }
             else
             {
-                condition2.LinkFromAttributeName = RelatedEntityIntersect;
-                condition2.LinkToEntityName = RelatedEntity;
-                condition2.LinkToAttributeName = RelatedEntity + "id";
+                recordLink.LinkFromAttributeName = RelatedEntityIntersect;
+                recordLink.LinkToEntityName = RelatedEntity;
+                recordLink.LinkToAttributeName = RelatedEntity + "id";
 
                 ConditionExpression condi = new ConditionExpression(RelatedEntity + "id", ConditionOperator.Equal, RecordId);
-                condition2.LinkCriteria = new FilterExpression();
-                condition2.LinkCriteria.Conditions.Add(condi);
+                recordLink.LinkCriteria = new FilterExpression();
+                recordLink.LinkCriteria.Conditions.Add(condi);
             }
-            condition1.LinkEntities.Add(condition2);
+            intersectLink.LinkEntities.Add(recordLink);
 
-            query.LinkEntities.Add(condition1);
+            query.LinkEntities.Add(intersectLink);
 
             EntityCollection coll = service.RetrieveMultiple(query);
 

@@ -2,12 +2,12 @@ namespace CopyRecordSetSettings
 {
     internal  class CopyRecordSetSettingsAttributes
     {
-          internal const string ENTITYNAME = "norvilor_copyrecordsetsettings";
-          internal const string ENTITYLOGICALNAME = "norvilor_entitylogicalname";
-          internal const string ONETONRELATION = "norvilor_1n";
-          internal const string NTONRELATION ="norvilor_nn";
-          internal const string COPYRECORDS = "norvilor_copyrecords";
-          internal const string RECORDIDS = "norvilor_recordids";
-          internal const string COPIEDID = "norvilor_copiedid";
+          internal const string ENTITYNAME = "mtccp_copyrecordsetsettings";
+          internal const string ENTITYLOGICALNAME = "mtccp_entitylogicalname";
+          internal const string ONETONRELATION = "mtccp_1n";
+          internal const string NTONRELATION ="mtccp_nn";
+          internal const string COPYRECORDS = "mtccp_copyrecords";
+          internal const string RECORDIDS = "mtccp_recordids";
+          internal const string COPIEDID = "mtccp_copiedid";
      }
 }
